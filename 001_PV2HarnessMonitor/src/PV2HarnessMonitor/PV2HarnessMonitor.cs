@@ -45,7 +45,7 @@ namespace PV2HarnessMonitor
                 }
             }
             inputDir = proc.MainModule.FileName;
-            inputDir = inputDir.Remove(inputDir.LastIndexOf('\\'));
+            inputDir = Path.GetDirectoryName(inputDir);
             // Relative paths then resolve against the folder holding the exe.
             Directory.SetCurrentDirectory(inputDir);
             // now open the program file and get the programs
@@ -138,13 +138,12 @@ namespace PV2HarnessMonitor
                             catch (System.ComponentModel.Win32Exception e)
                             {
                                 System.Diagnostics.Debug.WriteLine(e.StackTrace);
-                                // Returning here skips the remaining programs until the next tick.
-                                return;
+                                continue;
                             }
                             catch (System.IO.FileLoadException exc)
                             {
                                 System.Diagnostics.Debug.WriteLine(exc.StackTrace);
-                                return;
+                                continue;
                             }
                             // Marked running so a start that does not stay up is only noted at the
                             // next tick and retried on the one after, about every 60 seconds.
@@ -164,7 +163,9 @@ namespace PV2HarnessMonitor
                 // Only copies in our own session count, not another user's.
                 if (processes[i].SessionId == SessionId)
                 {
-                    string sName = processes[i].ProcessName;
+                    string sName;
+                    try { sName = processes[i].ProcessName; }
+                    catch (InvalidOperationException) { continue; } // ended since the snapshot
                     // Case-insensitive match against the image name, which carries no .exe
                     // extension.
                     if (sName.ToLower().Equals(pd.ProcessName.ToLower()))
