@@ -163,7 +163,7 @@ namespace CustomPVInstall
                 throw new InstallException();
             string strInstance = (string) oValue;
 
-            RegistryKey pLoginMode = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server\\" + strInstance + "\\MSSQLServer"); 
+            RegistryKey pLoginMode = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server\\" + strInstance + "\\MSSQLServer", true); 
             oValue = pLoginMode.GetValue("LoginMode");
             if (oValue == null || !(oValue is Int32))
                 throw new InstallException();
@@ -353,7 +353,7 @@ namespace CustomPVInstall
                     {
                         foreach (string sqlInstance in sqlInstanceNames)
                         {
-                            if (sqlInstance.StartsWith("MSSQL."))
+                            if (sqlInstance.StartsWith("MSSQL.", StringComparison.OrdinalIgnoreCase))
                             {
                                 using (RegistryKey sqlInstalledVersion =
                                         installedSqlInstances.OpenSubKey(sqlInstance.ToString() + "\\Setup\\", false))

@@ -1,0 +1,4 @@
+use master
+go
+drop database VibeModel
+go
