@@ -164,8 +164,14 @@ namespace PV2HarnessMonitor
                 if (processes[i].SessionId == SessionId)
                 {
                     string sName;
-                    try { sName = processes[i].ProcessName; }
-                    catch (InvalidOperationException) { continue; } // ended since the snapshot
+                    try
+                    {
+                        sName = processes[i].ProcessName;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        continue; // it ended after the snapshot was taken
+                    }
                     // Case-insensitive match against the image name, which carries no .exe
                     // extension.
                     if (sName.ToLower().Equals(pd.ProcessName.ToLower()))
