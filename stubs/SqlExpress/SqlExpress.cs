@@ -271,13 +271,13 @@ class SqlExpress
             if (d.Tables.ContainsKey(name) || d.Procs.ContainsKey(name))
                 Execute(w, t.Skip(8).ToList(), ref db);
         }
-        else if (Is(t, 0, "drop") && (Is(t, 1, "procedure") || Is(t, 1, "proc")) && t.Count == 3)
+        else if (Is(t, 0, "drop") && Is(t, 1, "procedure") && t.Count == 3)
         {
             Database d = Resolve(t[2], db, out name);
             if (!d.Procs.Remove(name))
                 throw new SqlError(3701, "Cannot drop the procedure '" + t[2] + "', because it does not exist or you do not have permission.");
         }
-        else if (Is(t, 0, "create") && (Is(t, 1, "procedure") || Is(t, 1, "proc")) && t.Count > 3)
+        else if (Is(t, 0, "create") && Is(t, 1, "procedure") && t.Count > 3)
         {
             Database d = Resolve(t[2], db, out name);
             if (d.Tables.ContainsKey(name) || d.Procs.ContainsKey(name))
