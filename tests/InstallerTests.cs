@@ -117,17 +117,15 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
-    public void TooOldDatabaseIsReplacedOnOkAndRolledBackOnCancel()
+    public void TooOldDatabaseIsReplacedOnOkAndKeptOnCancel()
     {
         Sql("create database VibeModel");
         Sql("create table VibeModel..AppInfo (property nvarchar(50), value nvarchar(50))");
         Assert.Equal(VersionCheck.DatabaseTooOld, Version());
         answer = DialogResult.Cancel;
         Assert.Equal(1, Host("/TargetDir=" + Native.TempDir() + "/"));
-        Assert.Equal(VersionCheck.DatabaseNotFound, Version());
+        Assert.Equal(VersionCheck.DatabaseTooOld, Version());
 
-        Sql("create database VibeModel");
-        Sql("create table VibeModel..AppInfo (property nvarchar(50), value nvarchar(50))");
         answer = DialogResult.OK;
         Assert.Equal(0, Host("/TargetDir=" + Native.TempDir() + "/"));
         Assert.Equal(VersionCheck.Equal, Version());
@@ -151,6 +149,25 @@ public class InstallerTests : IDisposable
         }
         Assert.Equal("Error SQL Express is not installed!", boxes.First());
         Assert.Equal(VersionCheck.DatabaseNotFound, Version());
+    }
+
+    [Fact]
+    public void RollbackRemovesTheDatabaseThisInstallCreated()
+    {
+        RegistryKey names = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server\\Instance Names\\SQL", true);
+        names.SetValue("SQLEXPRESS", 1);
+        names.Flush();
+        try
+        {
+            Assert.Equal(1, Host("/TargetDir=" + Native.TempDir() + "/"));
+        }
+        finally
+        {
+            names.SetValue("SQLEXPRESS", "MSSQL.1");
+            names.Flush();
+        }
+        Assert.Equal(VersionCheck.DatabaseNotFound, Version());
+        Assert.Empty(boxes);
     }
 
     [Fact]

@@ -69,6 +69,7 @@ namespace CustomPVInstall
                 {
                     RegistryKey pPolicySystem = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System");
                     oValue = pPolicySystem.GetValue("EnableLUA");
+                    pPolicySystem.Close();
 
                     int nUAC = -1;
                     if (oValue != null && oValue is Int32)
@@ -130,7 +131,10 @@ namespace CustomPVInstall
 				    {
 					    result = RemoveDatabase(sqlCon);
 					    if (result)
+					    {
+						    stateSaver.Add("DatabaseCreated", true);
 						    result = RunScript(sqlCon, Resources.CreateVibeModel);
+					    }
 				    }					
                     break;
 
@@ -140,6 +144,7 @@ namespace CustomPVInstall
                     break;
 
                 case VersionCheck.DatabaseNotFound:
+                    stateSaver.Add("DatabaseCreated", true);
                     result = RunScript(sqlCon, Resources.CreateVibeModel);
                     break;
                 case VersionCheck.DatabaseIsOlder:
@@ -153,12 +158,14 @@ namespace CustomPVInstall
             {
                 result = RunScript(sqlCon, Resources.CreateSPs);
             }
+            sqlCon.Close();
 
             RegistryKey pInstanceNames = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server\\Instance Names\\SQL");
             if (pInstanceNames == null)
                 throw new InstallException();
 
             object oValue = pInstanceNames.GetValue("SQLEXPRESS");
+            pInstanceNames.Close();
             if (oValue == null || !(oValue is string))
                 throw new InstallException();
             string strInstance = (string) oValue;
@@ -181,6 +188,7 @@ namespace CustomPVInstall
                 controller.WaitForStatus(ServiceControllerStatus.Stopped);
                 controller.Start();
             }
+            pLoginMode.Close();
 
             if (!result)
             {
@@ -193,7 +201,9 @@ namespace CustomPVInstall
 
             base.Rollback(savedState);
             SqlConnection sqlCon = new SqlConnection();
-            RemoveDatabase(sqlCon);
+            // Only a database that this install created goes; one it found stays.
+            if (savedState.Contains("DatabaseCreated"))
+                RemoveDatabase(sqlCon);
 
         }
         public bool RemoveDatabase(SqlConnection sqlCon)
@@ -211,9 +221,7 @@ namespace CustomPVInstall
                 return false;
             }
 
-            RunScript(sqlCon, Resources.RemoveVibeModel);
-
-            return true;
+            return RunScript(sqlCon, Resources.RemoveVibeModel);
         }
         public VersionCheck CheckVersion(SqlConnection sqlCon, Version CurrentVersion)
         {
