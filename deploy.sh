@@ -4,11 +4,11 @@
 set -e
 cd "$(dirname "$0")"
 mkdir -p "$1"
-for p in 001_PV2HarnessMonitor/src/PV2Monitor stubs/Harness/Harness; do
+for p in PV2HarnessMonitor/PV2Monitor stubs/Harness/Harness; do
   dotnet build -v q -nologo "$(dirname $p)" >/dev/null
   n=$(basename $p)
   mkbundle --simple -o "$1/$n.tmp" "$(dirname $p)/bin/Debug/$n.exe" --deps -L /usr/lib/mono/4.5 \
     --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config --env MONO_IOMAP=all >/dev/null
   mv "$1/$n.tmp" "$1/$n.exe"
 done
-cp 001_PV2HarnessMonitor/src/bin/Debug/PV2Monitor.txt "$1/"
+cp PV2HarnessMonitor/bin/Debug/PV2Monitor.txt "$1/"
