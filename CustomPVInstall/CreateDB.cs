@@ -105,7 +105,7 @@ namespace CustomPVInstall
                 }
                 catch (SqlException e)
                 {
-                    MessageBox.Show("Failed to connect to SQL Server Express\n" + e.Number.ToString() + " " + e.Message.ToString());
+                    MessageBox.Show("Failed to connect to SQL Server Express\n" + e.Number.ToString() + " " + e.Message);
                     throw new InstallException();
                 }	
             }
@@ -175,8 +175,7 @@ namespace CustomPVInstall
             if (oValue == null || !(oValue is Int32))
                 throw new InstallException();
 
-            int loginMode = -1;
-            loginMode = (int)oValue;
+            int loginMode = (int)oValue;
             if (loginMode != 2)
             {
                 pLoginMode.SetValue("LoginMode", 2);
@@ -217,7 +216,7 @@ namespace CustomPVInstall
             }
             catch (SqlException e)
             {
-                MessageBox.Show("Fail to connect to SQL Server Express\n" + e.Number.ToString() + " " + e.Message.ToString());
+                MessageBox.Show("Fail to connect to SQL Server Express\n" + e.Number.ToString() + " " + e.Message);
                 return false;
             }
 
@@ -226,7 +225,7 @@ namespace CustomPVInstall
         public VersionCheck CheckVersion(SqlConnection sqlCon, Version CurrentVersion)
         {
 
-            SqlCommand sqlCom = new SqlCommand();
+            SqlCommand sqlCom;
 
             try
             {
@@ -238,7 +237,7 @@ namespace CustomPVInstall
             }
             catch (SqlException e)
             {
-                MessageBox.Show("Fail to connect to SQL Server Express\n" + e.Number.ToString() + " " + e.Message.ToString());
+                MessageBox.Show("Fail to connect to SQL Server Express\n" + e.Number.ToString() + " " + e.Message);
                 return VersionCheck.Failed;
             }
 
@@ -294,12 +293,12 @@ namespace CustomPVInstall
             }
             catch (SqlException e)
             {
-                MessageBox.Show(e.Number.ToString() + " " + e.Message.ToString());
+                MessageBox.Show(e.Number.ToString() + " " + e.Message);
                 return VersionCheck.Failed;
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString());
+                MessageBox.Show(e.Message);
                 return VersionCheck.Failed;
             }
 
@@ -329,7 +328,7 @@ namespace CustomPVInstall
             }
             catch (SqlException e)
             {
-                MessageBox.Show(e.Number.ToString() + " " + e.Message.ToString());
+                MessageBox.Show(e.Number.ToString() + " " + e.Message);
                 return false;
             }
             return true;
@@ -337,8 +336,7 @@ namespace CustomPVInstall
 
         public string[] ParseScriptToCommands(string strScript)
         {
-            string[] split = Regex.Split(strScript, "GO\r\n", RegexOptions.IgnoreCase);
-            return split;
+            return Regex.Split(strScript, "GO\r\n", RegexOptions.IgnoreCase);
         }
         public bool IsSQLExpressInstalled()
         {
@@ -364,7 +362,7 @@ namespace CustomPVInstall
                             if (sqlInstance.StartsWith("MSSQL.", StringComparison.OrdinalIgnoreCase))
                             {
                                 using (RegistryKey sqlInstalledVersion =
-                                        installedSqlInstances.OpenSubKey(sqlInstance.ToString() + "\\Setup\\", false))
+                                        installedSqlInstances.OpenSubKey(sqlInstance + "\\Setup\\", false))
                                 {
                                     if (((string)sqlInstalledVersion.GetValue("Edition")) == "Express Edition")
                                     {
