@@ -13,7 +13,7 @@ namespace PV2HarnessMonitor
 
         public class ProgramDetails
         {
-            public string ProcessName;        // The name in the Task Manager - Image Mame
+            public string ProcessName;        // The name in the Task Manager - Image Name
             public string ExeName;            // the relative path of the exe with the extension
             public string Args;               // The arguments                
             public bool fRunningAtLastCheck;  // the last check returned running
@@ -108,8 +108,7 @@ namespace PV2HarnessMonitor
 
             foreach (ProgramDetails pd in aPrograms)
             {
-                bool r = IsProcessRunning(proc.SessionId, pd, processes);
-                if (r == true)
+                if (IsProcessRunning(proc.SessionId, pd, processes))
                 {
                     pd.fRunningAtLastCheck = true;
                 }
